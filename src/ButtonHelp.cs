@@ -1,0 +1,48 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Windows.Media.Imaging;
+using ArcGIS.Desktop.Framework.Contracts;
+using ArcGIS.Desktop.Internal.Catalog.CustomCatalogPane;
+
+namespace plugin_3dm_arcpro3
+{
+    /// <summary>
+    /// Toolbar button that opens the online help pages in the default browser.
+    /// </summary>
+    internal class ButtonHelp : Button
+    {
+        BitmapImage image2 = null;
+
+        /// <summary>
+        /// The image is set on the first update call and cached, so later updates do no file work.
+        /// </summary>
+        protected override void OnUpdate()
+        {
+            if (image2 == null)
+            {
+                string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+
+                image2 = new BitmapImage(new Uri(path + @"\Images\SDK-Plugin-Toolbar-5-HelpHome-32.png"));
+                LargeImage = image2;
+            }
+        }
+
+        protected override void OnClick()
+        {
+            //
+            // Shows how you can run a program using the .net ProcessInfo class
+            //
+            Debug.WriteLine("Pressed the 'Help' button");
+
+            // UseShellExecute must be true on .NET for a URL to open in the default browser;
+            // without it Process.Start tries to run the URL as an executable and throws.
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = "https://www.mapping-vendor.example/kb/",
+                UseShellExecute = true
+            });
+        }
+    }
+}
