@@ -3,22 +3,17 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Media.Imaging;
 
-using com.orbitgis.tool.message;
+using com.nordenia.tool.message;
 
-using ArcGIS.Core.Internal.CIM;
 
 using ArcGIS.Desktop.Editing;
 using ArcGIS.Desktop.Framework.Contracts;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
-using ArcGIS.Desktop.Layouts;
 using ArcGIS.Desktop.Mapping;
 
 using ArcGIS.Core.Data;
-using ArcGIS.Core.Data.Raster;
-using ArcGIS.Core.Data.Analyst3D;
 using ArcGIS.Core.Geometry;
 using ArcGIS.Core.CIM;
-using ArcGIS.Core.Internal.Geometry;
 
 namespace plugin_3dm_arcpro3
 {

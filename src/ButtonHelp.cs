@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Media.Imaging;
 using ArcGIS.Desktop.Framework.Contracts;
-using ArcGIS.Desktop.Internal.Catalog.CustomCatalogPane;
 
 namespace plugin_3dm_arcpro3
 {

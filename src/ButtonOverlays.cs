@@ -1,15 +1,12 @@
-using com.orbitgis.tool.message;
+using com.nordenia.tool.message;
 
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Geometry;
-using ArcGIS.Core.Internal.Geometry;
 
 using ArcGIS.Desktop.Editing;
 using ArcGIS.Desktop.Framework.Contracts;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
-using ArcGIS.Desktop.Internal.Layouts.Utilities;
-using ArcGIS.Desktop.Layouts;
 using ArcGIS.Desktop.Mapping;
 
 namespace plugin_3dm_arcpro3

@@ -2,17 +2,15 @@ using System;
 using System.Linq;
 using System.Windows;
 
-using com.orbitgis.tool.message;
+using com.nordenia.tool.message;
 
-using ArcGIS.Desktop.Layouts;
 using ArcGIS.Desktop.Mapping;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 
 using ArcGIS.Core.CIM;
-using ArcGIS.Core.Internal.Geometry;
 using ArcGIS.Core.Geometry;
 
-using orbitgt.mapping3d.sdk.viewer;
+using renvalio.mapping3d.sdk.viewer;
 
 
 namespace plugin_3dm_arcpro3

@@ -2,16 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 
-using com.orbitgis.tool.message;
+using com.nordenia.tool.message;
 
-using ArcGIS.Desktop.Layouts;
 using ArcGIS.Desktop.Mapping;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Data;
 using ArcGIS.Core.Geometry;
-using ArcGIS.Core.Internal.Geometry;
 
 namespace plugin_3dm_arcpro3
 {
@@ -55,19 +53,19 @@ namespace plugin_3dm_arcpro3
         /// <summary>
         /// Each of these returns null when the object has no geometry of that kind.
         /// </summary>
-        internal static Geometry getPointGeometry(orbitgt.mapping3d.sdk.viewer.MapObject mapObject)
+        internal static Geometry getPointGeometry(renvalio.mapping3d.sdk.viewer.MapObject mapObject)
         {
             if (mapObject.spatialPoint == null) return null;   
             return GeometryEngine.Instance.ImportFromWKT(WktImportFlags.WktImportNonTrusted, mapObject.spatialPoint.asWKT(), getMapObjectCRS(mapObject.spatialPoint.crs));
         }
 
-        internal static Geometry getLineGeometry(orbitgt.mapping3d.sdk.viewer.MapObject mapObject)
+        internal static Geometry getLineGeometry(renvalio.mapping3d.sdk.viewer.MapObject mapObject)
         {
             if (mapObject.spatialLine == null) return null;   
             return GeometryEngine.Instance.ImportFromWKT(WktImportFlags.WktImportNonTrusted, mapObject.spatialLine.asPolylineWKT(), getMapObjectCRS(mapObject.spatialLine.findTopLevelCRS()));
         }
 
-        internal static Geometry getAreaGeometry(orbitgt.mapping3d.sdk.viewer.MapObject mapObject)
+        internal static Geometry getAreaGeometry(renvalio.mapping3d.sdk.viewer.MapObject mapObject)
         {
             if (mapObject.spatialArea == null) return null;        
             return GeometryEngine.Instance.ImportFromWKT(WktImportFlags.WktImportNonTrusted, mapObject.spatialArea.asPolygonWKT(), getMapObjectCRS(mapObject.spatialArea.findTopLevelCRS()));
@@ -78,7 +76,7 @@ namespace plugin_3dm_arcpro3
         /// Plain average of all vertices across all parts. For example (0,0) and (2,4) give (1,2).
         /// Returns null when there are no points.
         /// </summary>
-        public static orbitgt.mapping3d.sdk.viewer.Coordinate GetPathCentroid(orbitgt.mapping3d.sdk.viewer.CoordinatePath path)
+        public static renvalio.mapping3d.sdk.viewer.Coordinate GetPathCentroid(renvalio.mapping3d.sdk.viewer.CoordinatePath path)
         {
             //
             // Find simple centroid of points (not a weighted geometry centroid)
@@ -87,9 +85,9 @@ namespace plugin_3dm_arcpro3
             double sumY = 0;
             double sumZ = 0;
             int n = 0;
-            foreach (orbitgt.mapping3d.sdk.viewer.CoordinatePart part in path.parts.toArray())
+            foreach (renvalio.mapping3d.sdk.viewer.CoordinatePart part in path.parts.toArray())
             {
-                foreach (orbitgt.mapping3d.sdk.viewer.Coordinate point in part.points.toArray())
+                foreach (renvalio.mapping3d.sdk.viewer.Coordinate point in part.points.toArray())
                 {
                     sumX += point.x;
                     sumY += point.y;
@@ -103,10 +101,10 @@ namespace plugin_3dm_arcpro3
 
             if (n == 0) return null;
             //
-            return new orbitgt.mapping3d.sdk.viewer.Coordinate(path.crs, sumX / n, sumY / n, sumZ / n, (sumZ != 0));
+            return new renvalio.mapping3d.sdk.viewer.Coordinate(path.crs, sumX / n, sumY / n, sumZ / n, (sumZ != 0));
         }
 
-        public static orbitgt.mapping3d.sdk.viewer.Coordinate GetMapObjectCentroid(orbitgt.mapping3d.sdk.viewer.MapObject mapObject)
+        public static renvalio.mapping3d.sdk.viewer.Coordinate GetMapObjectCentroid(renvalio.mapping3d.sdk.viewer.MapObject mapObject)
         {
             //
             // Find simple centroid of points (not a weighted geometry centroid)
@@ -122,9 +120,9 @@ namespace plugin_3dm_arcpro3
         /// Takes x and y from the centroid as WGS84 and projects them to the map reference. The
         /// centroid must not be null: an object with no point, line or area throws here.
         /// </summary>
-        public static MapPoint GetSymbolPathOrigin(orbitgt.mapping3d.sdk.viewer.MapObject mapObject, MapView mapView)
+        public static MapPoint GetSymbolPathOrigin(renvalio.mapping3d.sdk.viewer.MapObject mapObject, MapView mapView)
         {
-            orbitgt.mapping3d.sdk.viewer.Coordinate centroid = GetMapObjectCentroid(mapObject);
+            renvalio.mapping3d.sdk.viewer.Coordinate centroid = GetMapObjectCentroid(mapObject);
 
             MapPoint point = MapPointBuilder.CreateMapPoint(centroid.x, centroid.y, VIEWER_CRS);
             return GeometryEngine.Instance.Project(point, mapView.Map.SpatialReference) as MapPoint;
@@ -135,7 +133,7 @@ namespace plugin_3dm_arcpro3
         /// into map coordinates, so the shape keeps a fixed screen size only for the current view
         /// extent and scale.
         /// </summary>
-        public static Geometry GetSymbolPathGeometry(orbitgt.mapping3d.sdk.viewer.MapObject mapObject, MapView mapView)
+        public static Geometry GetSymbolPathGeometry(renvalio.mapping3d.sdk.viewer.MapObject mapObject, MapView mapView)
         {
             Point origin = mapView.MapToClient(GetSymbolPathOrigin(mapObject, mapView));
             PolygonBuilder pb = new PolygonBuilder(mapView.Map.SpatialReference);
@@ -144,10 +142,10 @@ namespace plugin_3dm_arcpro3
             {
                 List<Coordinate2D> coords = new List<Coordinate2D>();
 
-                orbitgt.mapping3d.sdk.viewer.CoordinatePart part = mapObject.symbolPath.parts.get(pi);
+                renvalio.mapping3d.sdk.viewer.CoordinatePart part = mapObject.symbolPath.parts.get(pi);
                 for (int i = 0; i < part.points.size(); i++)
                 {
-                    orbitgt.mapping3d.sdk.viewer.Coordinate c = part.points.get(i);
+                    renvalio.mapping3d.sdk.viewer.Coordinate c = part.points.get(i);
                     // Offset example: with the origin at pixel (100,50) and a vertex at (3,-4),
                     // the client point is (103,46).
                     MapPoint gp = mapView.ClientToMap(new Point(origin.X + c.x, origin.Y + c.y));
@@ -166,7 +164,7 @@ namespace plugin_3dm_arcpro3
         /// Checks are made in the order point, line, area. Point and symbol results go to the
         /// camera reference, but symbol shapes use the map reference.
         /// </summary>
-        public static Geometry GetMapObjectGeometry(orbitgt.mapping3d.sdk.viewer.MapObject mapObject, MapView mapView)
+        public static Geometry GetMapObjectGeometry(renvalio.mapping3d.sdk.viewer.MapObject mapObject, MapView mapView)
         {
             if (mapObject.spatialPoint != null)
             {
@@ -201,10 +199,10 @@ namespace plugin_3dm_arcpro3
                 {
                     List<Coordinate3D> coords = new List<Coordinate3D>();
 
-                    orbitgt.mapping3d.sdk.viewer.CoordinatePart part = mapObject.spatialLine.parts.get(pi);
+                    renvalio.mapping3d.sdk.viewer.CoordinatePart part = mapObject.spatialLine.parts.get(pi);
                     for (int i = 0; i < part.points.size(); i++)
                     {
-                        orbitgt.mapping3d.sdk.viewer.Coordinate c = part.points.get(i);
+                        renvalio.mapping3d.sdk.viewer.Coordinate c = part.points.get(i);
                         // Z is copied even for 2D coordinates, so a 2D path gets whatever z the
                         // coordinate holds.
                         coords.Add(new Coordinate3D(c.x, c.y, c.z));
@@ -226,10 +224,10 @@ namespace plugin_3dm_arcpro3
                 {
                     List<Coordinate3D> coords = new List<Coordinate3D>();
 
-                    orbitgt.mapping3d.sdk.viewer.CoordinatePart part = mapObject.spatialArea.parts.get(pi);
+                    renvalio.mapping3d.sdk.viewer.CoordinatePart part = mapObject.spatialArea.parts.get(pi);
                     for (int i = 0; i < part.points.size(); i++)
                     {
-                        orbitgt.mapping3d.sdk.viewer.Coordinate c = part.points.get(i);
+                        renvalio.mapping3d.sdk.viewer.Coordinate c = part.points.get(i);
                         coords.Add(new Coordinate3D(c.x, c.y, c.z));
                     }
 

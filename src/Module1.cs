@@ -5,7 +5,6 @@ using ArcGIS.Desktop.Framework.Contracts;
 using System.IO;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using System.Windows;
-using ArcGIS.Core.Data.UtilityNetwork.Trace;
 using System.Windows.Media.Imaging;
 using System.Reflection;
 

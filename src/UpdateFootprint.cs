@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using ArcGIS.Desktop.Mapping;
 using ArcGIS.Core.Geometry;
-using ArcGIS.Core.Internal.Geometry;
 using renvalio.mapping3d.sdk.viewer;
 using com.nordenia.tool.message;
 
