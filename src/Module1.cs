@@ -66,6 +66,7 @@ namespace plugin_3dm_arcpro3 {
         }
 
         protected override void Uninitialize() {
+            PluginArcGIS.INSTANCE?.Close();
         }
         #endregion Overrides
     }

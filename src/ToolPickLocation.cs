@@ -11,7 +11,7 @@ namespace plugin_3dm_arcpro3 {
     /// new focus position.
     /// </summary>
     internal class ToolPickLocation : MapTool {
-        public static string DAML_ID = "plugin_3dm_arcgispro_ToolPickLocation";
+        public static string DAML_ID = "plugin_3dm_arcgispro3_ToolPickLocation";
         public static ToolPickLocation INSTANCE = null;
         internal bool pickPositionMode = false;
 
