@@ -20,7 +20,8 @@ namespace renvalio.mapping3d.sdk.viewer
         /// <summary>The viewer whose window is open now, for the viewer's user; null when none is.</summary>
         public static Viewer3DM Running { get; internal set; }
 
-        /// <summary>The options the viewer was started with.</summary>
+        /// <summary>The name of the application that started the viewer, and the options it was started with.</summary>
+        public readonly string applicationName;
         public readonly AMap<object> options;
         internal bool connected;
 
@@ -42,8 +43,9 @@ namespace renvalio.mapping3d.sdk.viewer
         public Coordinate focusPosition;
         public readonly Dictionary<string, AList<MapObject>> overlayGroups = new Dictionary<string, AList<MapObject>>();
 
-        internal Viewer3DM(AMap<object> options)
+        internal Viewer3DM(string applicationName, AMap<object> options)
         {
+            this.applicationName = applicationName;
             this.options = options;
         }
 
@@ -106,7 +108,7 @@ namespace RenvaLio.Mapping3D.SDK
         /// <summary>Makes the viewer with its options, so that its signals can be wired before it starts.</summary>
         public void InitializeViewer(SDKViewerApplication3DM application, AMap<object> options)
         {
-            viewer = new Viewer3DM(options);
+            viewer = new Viewer3DM(application.GetApplicationName(), options);
         }
 
         /// <summary>Starts the viewer, or opens it again, and connects to it.</summary>

@@ -18,7 +18,7 @@ public class JobTests
     public void StartConnectsTheViewerAndRestartReconnectsItAndRedrawsEveryLayer()
     {
         Assert.True(Host.Plugin.isReady());
-        Assert.Equal(3857, MapObjects.VIEWER_CRS_CODE);
+        Assert.Equal((3857, "ArcGIS Pro Plugin by RenvaLio"), (MapObjects.VIEWER_CRS_CODE, Host.Viewer.applicationName));
         Assert.Contains("Created ArcGIS plugin", Host.Log());
 
         Assert.True(Host.WaitFor(() => Host.Log().Contains("Requesting globals")));
