@@ -28,8 +28,8 @@ internal static class Host
     internal static readonly SpatialReference Wgs84 = SpatialReferenceBuilder.CreateSpatialReference(4326);
     internal static readonly Envelope Extent = new Envelope(480000, 6590000, 490000, 6600000, WebMercator);
     internal static readonly FeatureLayer Points = Layer("Points", esriGeometryType.Point, WebMercator, MapPointBuilder.CreateMapPoint(481000, 6591000, WebMercator));
-    internal static readonly FeatureLayer Lines = Layer("Lines", esriGeometryType.Polyline, WebMercator, Path(new PolylineBuilder(WebMercator), 482000, 6592000, 483000, 6593000, 484000, 6592000).ToGeometry());
-    internal static readonly FeatureLayer Areas = Layer("Areas", esriGeometryType.Polygon, Wgs84, Path(new PolygonBuilder(Wgs84), 4.35, 50.85, 4.36, 50.85, 4.36, 50.86).ToGeometry());
+    internal static readonly FeatureLayer Lines = Layer("Lines", esriGeometryType.Polyline, WebMercator, WithPart(new PolylineBuilder(WebMercator), 482000, 6592000, 483000, 6593000, 484000, 6592000).ToGeometry());
+    internal static readonly FeatureLayer Areas = Layer("Areas", esriGeometryType.Polygon, Wgs84, WithPart(new PolygonBuilder(Wgs84), 4.35, 50.85, 4.36, 50.85, 4.36, 50.86).ToGeometry());
     internal static readonly FeatureLayer Multi = Layer("Multi", esriGeometryType.Point, WebMercator, GeometryEngine.Instance.ImportFromWKT(WktImportFlags.WktImportNonTrusted, "MULTIPOINT Z ((1 2 3), (4 5 6))", WebMercator));
     internal static readonly MapView View;
 
@@ -40,7 +40,7 @@ internal static class Host
         File.WriteAllLines(@"C:\plugins\plugin_arcpro.ini", new[] {
             "# commented = out", "no equals sign", "=no key", "  = blank key", "  viewer.mode  =  fast  ", "viewer.mode=last",
             Constants.STARTUP_CRS + "=4326", "default.attribute.value.STATUS = measured", "default.attribute.value.NAME = unnamed" });
-        Directory.CreateDirectory(System.IO.Path.Combine(Folder, "RenvaLio"));
+        Directory.CreateDirectory(Path.Combine(Folder, "RenvaLio"));
         File.WriteAllText(StateFile, "saved state");
 
         Map map = new Map(WebMercator);
@@ -49,13 +49,13 @@ internal static class Host
         Click("plugin_3dm_arcgispro3_ButtonPlugin");
     }
 
-    internal static string StateFile => System.IO.Path.Combine(Folder, "RenvaLio", "arcgispro_3dmc_app_state.ini");
+    internal static string StateFile => Path.Combine(Folder, "RenvaLio", "arcgispro_3dmc_app_state.ini");
     internal static PluginArcGIS Plugin => PluginArcGIS.INSTANCE;
     internal static Viewer3DM Viewer => Plugin.getViewer();
 
     internal static string Log()
     {
-        using FileStream file = new FileStream(System.IO.Path.Combine(Folder, "RenvaLio", "arcgispro_3dmc_log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using FileStream file = new FileStream(Path.Combine(Folder, "RenvaLio", "arcgispro_3dmc_log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         return new StreamReader(file).ReadToEnd();
     }
 
@@ -79,7 +79,7 @@ internal static class Host
     internal static Overlay OverlayAt(MapView view, double x, double y) =>
         view.Overlays.FirstOrDefault(o => o.Geometry != null && Math.Abs(o.Geometry.Extent.XMin - x) < 1e-6 && Math.Abs(o.Geometry.Extent.YMin - y) < 1e-6);
 
-    private static T Path<T>(T builder, params double[] xy) where T : MultipartBuilder
+    private static T WithPart<T>(T builder, params double[] xy) where T : MultipartBuilder
     {
         builder.AddPart(Enumerable.Range(0, xy.Length / 2).Select(i => new Coordinate2D(xy[2 * i], xy[2 * i + 1])));
         return builder;
