@@ -256,8 +256,8 @@ namespace plugin_3dm_arcpro3
 
 
         /// <summary>
-        /// Adds each overlay once. A recycled handle is reused through UpdateOverlay and then
-        /// cleared, so it is never taken over twice.
+        /// Adds each overlay once. A recycled handle is reused through UpdateOverlay, or disposed
+        /// when there is no geometry, and then cleared, so it is never taken over twice.
         /// </summary>
         internal void AddToMapView()
         {
@@ -277,6 +277,13 @@ namespace plugin_3dm_arcpro3
                         mapView.UpdateOverlay(geometryOverlay, geometry, geometrySymbol);
                     }
                 }
+            }
+
+            // A recycled handle that no geometry took over still draws the old shape.
+            if (recycledGeometryOverlay != null)
+            {
+                recycledGeometryOverlay.Dispose();
+                recycledGeometryOverlay = null;
             }
 
             if (labelGraphic != null)

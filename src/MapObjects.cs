@@ -29,8 +29,8 @@ namespace plugin_3dm_arcpro3
         internal static SpatialReference FALLBACK_CRS = null; // Spatial reference 3857 (Web-Mercator)
 
         /// <summary>
-        /// A null, empty or "4326" code maps to VIEWER_CRS; any other numeric code builds a new
-        /// spatial reference per call.
+        /// A null, empty, non-numeric or "4326" code maps to VIEWER_CRS; any other numeric code
+        /// builds a new spatial reference per call.
         /// </summary>
         internal static SpatialReference getMapObjectCRS(string crs)
         {
@@ -41,9 +41,9 @@ namespace plugin_3dm_arcpro3
 
             // 3D map object
             int epsgCode = VIEWER_CRS_CODE;
-            // When parsing fails, TryParse sets epsgCode to 0 rather than keeping 4326, so a
-            // non-numeric code such as "pixel" reaches CreateSpatialReference(0).
-            int.TryParse(crs, out epsgCode);
+            // TryParse leaves 0 when parsing fails, so a non-numeric code such as "pixel" is
+            // set back to the viewer code.
+            if (!int.TryParse(crs, out epsgCode)) epsgCode = VIEWER_CRS_CODE;
             if (epsgCode == VIEWER_CRS_CODE) return VIEWER_CRS;
 
             // create custom CRS for MapObject injection

@@ -99,9 +99,9 @@ namespace plugin_3dm_arcpro3 {
                     return;
                 }
 
-                // A negative WKID means the camera reference has no usable code, so the fallback
-                // CRS is kept.
-                if(mapView.Camera.SpatialReference.Wkid >= 0) {
+                // A WKID of zero (a custom reference) or below means the camera reference has no
+                // usable code, so the fallback CRS is kept.
+                if(mapView.Camera.SpatialReference.Wkid > 0) {
                     MapObjects.VIEWER_CRS_CODE = mapView.Camera.SpatialReference.Wkid;
                     MapObjects.VIEWER_CRS      = mapView.Camera.SpatialReference;
                     Message.WriteLine("The MapView communication CRS is " + MapObjects.VIEWER_CRS_CODE);
@@ -133,8 +133,8 @@ namespace plugin_3dm_arcpro3 {
                 this.viewerHost.InitializeViewer(this, initMap);
                 Message.WriteLine("Initialized viewer");
 
-                // Handlers are attached before StartViewer so that signals raised during startup
-                // are not lost.
+                // Handlers are attached before StartViewer. A change signal raised during startup
+                // finds no updater yet and is dropped; the first timer tick fetches every layer.
                 this.getViewer().onAppStateChanged.SignalEvent         += OnAppStateChanged;
                 this.getViewer().onFootprintsChanged.SignalEvent       += OnFootprintsChanged;
                 this.getViewer().onFieldOfViewsChanged.SignalEvent     += OnFieldOfViewsChanged;
@@ -152,7 +152,7 @@ namespace plugin_3dm_arcpro3 {
 
                 Message.WriteLine("Creating map layers");
                 // Layers and updaters exist only after the viewer has started; a signal that comes
-                // before this point finds the updater fields still null.
+                // before this point finds the updater fields still null and does nothing.
                 this.footprintLayer   = new MapObjectLayer("3D Mapping Footprints", this);
                 this.fieldOfViewLayer = new MapObjectLayer("3D Mapping Field of Views", this);
                 this.measureLayer     = new MapObjectLayer("3D Mapping Measurements", this);
@@ -201,11 +201,12 @@ namespace plugin_3dm_arcpro3 {
         }
 
         /// <summary>
-        /// Only stops polling. Event subscriptions and the viewer connection stay in place.
+        /// Only stops polling, if a timer was made. Event subscriptions and the viewer connection
+        /// stay in place.
         /// </summary>
         public void Close()
         {
-            this.refreshTimer.Stop();
+            this.refreshTimer?.Stop();
         }
 
         string SDKViewerApplication3DM.GetApplicationName()
@@ -215,12 +216,12 @@ namespace plugin_3dm_arcpro3 {
 
         public bool isReady()
         {
-            return(this.viewerHost.isViewerReady());
+            return(this.viewerHost != null && this.viewerHost.isViewerReady());
         }
 
         public Viewer3DM getViewer()
         {
-            return(this.viewerHost.GetViewer());
+            return(this.viewerHost?.GetViewer());
         }
 
         /// <summary>
@@ -276,8 +277,7 @@ namespace plugin_3dm_arcpro3 {
         }
 
         /// <summary>
-        /// Writes one byte per char, so the saved state reads back unchanged only when every char
-        /// is below 256.
+        /// Writes the state as UTF-8, which readApplicationStateFile reads back unchanged.
         /// </summary>
         private void writeApplicationStateFile(string appState)
         {
@@ -295,8 +295,8 @@ namespace plugin_3dm_arcpro3 {
             // FileMode.Create truncates any existing state, so the file holds only the latest
             // state.
             FileStream fos = new FileStream(path, FileMode.Create);
-            for(int index = 0; index < appState.Length; index ++)
-                fos.WriteByte((byte) appState[index]);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(appState);
+            fos.Write(bytes, 0, bytes.Length);
 
             fos.Close();
         }
@@ -319,28 +319,28 @@ namespace plugin_3dm_arcpro3 {
         {
             Message.WriteLine("Got 'onFootprintsChanged' signal");
 
-            this.footprintUpdater.updatedFootprints();
+            this.footprintUpdater?.updatedFootprints();
         }
 
         private void OnFieldOfViewsChanged(string message)
         {
             Message.WriteLine("Got 'onFieldOfViewsChanged' signal");
 
-            this.fieldOfViewUpdater.updatedViews();
+            this.fieldOfViewUpdater?.updatedViews();
         }
 
         private void OnMeasureStateChanged(string message)
         {
             Message.WriteLine("Got 'onMeasureStateChanged' signal");
 
-            this.measurementUpdater.updatedMeasurement();
+            this.measurementUpdater?.updatedMeasurement();
         }
 
         private void OnGlobalsChanged(string message)
         {
             Message.WriteLine("Got 'onGlobalsChanged' signal");
 
-            this.globalUpdater.updatedGlobals();
+            this.globalUpdater?.updatedGlobals();
         }
 
         private void OnZoomToExtent(Bounds bounds)
@@ -472,9 +472,12 @@ namespace plugin_3dm_arcpro3 {
 
         /// <summary>
         /// Reconnects only when the connection is gone, then marks every layer stale so the next
-        /// timer ticks rebuild them.
+        /// timer ticks rebuild them. Does nothing when the start found no map view.
         /// </summary>
         internal void restart() {
+            if(this.viewerHost == null)
+                return;
+
             if(!this.viewerHost.hasViewerConnection())
                 this.viewerHost.StartViewer();
 
@@ -493,7 +496,7 @@ namespace plugin_3dm_arcpro3 {
         /// </summary>
         internal void doShowFootprints(bool visible)
         {
-            if(this.viewerHost.isViewerReady()) {
+            if(this.isReady()) {
                 this.footprintLayer.setVisible(visible);
                 this.fieldOfViewLayer.setVisible(visible);
                 this.measureLayer.setVisible(visible);
@@ -511,7 +514,7 @@ namespace plugin_3dm_arcpro3 {
                 if(mapView == null)
                     return;
 
-                if(this.viewerHost.isViewerReady()) {
+                if(this.isReady()) {
                     this.measurementUpdater.doSaveMeasurement(mapView);
                 }
             }
@@ -528,7 +531,7 @@ namespace plugin_3dm_arcpro3 {
                 if(mapView == null)
                     return;
 
-                if(this.viewerHost.isViewerReady()) {
+                if(this.isReady()) {
                     Overlays.doAddOverlays(mapView, this.getViewer());
                 }
             }

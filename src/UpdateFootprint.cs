@@ -111,11 +111,12 @@ namespace plugin_3dm_arcpro3 {
                 bool updated = this.layer.update(objects);
                 if(updated)
                     this.viewerHost.RequestMapUpdate("updated footprints");
-
-                this.isUpdating = false;
             }
             catch(Exception exc) {
                 Message.WriteLine("Error while updating footprints: " + exc);
+            }
+            finally {
+                // Cleared on every path, the early returns included, or footprints never refresh.
                 this.isUpdating = false;
             }
         }

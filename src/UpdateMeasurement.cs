@@ -189,7 +189,7 @@ namespace plugin_3dm_arcpro3
 
 
 			// get the measurement
-			if (measureState.mapObjects.size() < 1)
+			if (measureState.mapObjects == null || measureState.mapObjects.size() < 1)
 			{
 				Message.WriteLine("The measure state does not have a mapobject");
 				return;

@@ -20,6 +20,9 @@ namespace renvalio.mapping3d.sdk.viewer
         /// <summary>The viewer whose window is open now, for the viewer's user; null when none is.</summary>
         public static Viewer3DM Running { get; internal set; }
 
+        /// <summary>For the viewer's user: what they do as a viewer starts, before StartViewer returns.</summary>
+        public static System.Action<Viewer3DM> Starting;
+
         /// <summary>The name of the application that started the viewer, and the options it was started with.</summary>
         public readonly string applicationName;
         public readonly AMap<object> options;
@@ -116,6 +119,7 @@ namespace RenvaLio.Mapping3D.SDK
         {
             viewer.connected = true;
             Viewer3DM.Running = viewer;
+            Viewer3DM.Starting?.Invoke(viewer);
         }
 
         public bool isViewerReady() => viewer != null && viewer.connected;

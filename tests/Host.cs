@@ -10,6 +10,7 @@ using ArcGIS.Core.Geometry;
 using ArcGIS.Desktop.Framework;
 using ArcGIS.Desktop.Framework.Threading.Tasks;
 using ArcGIS.Desktop.Mapping;
+using com.nordenia.tool.message;
 using plugin_3dm_arcpro3;
 using renvalio.mapping3d.sdk.viewer;
 using Xunit;
@@ -50,13 +51,29 @@ internal static class Host
     }
 
     internal static string StateFile => Path.Combine(Folder, "RenvaLio", "arcgispro_3dmc_app_state.ini");
+    internal static string LogFile => Path.Combine(Folder, "RenvaLio", "arcgispro_3dmc_log.txt");
     internal static PluginArcGIS Plugin => PluginArcGIS.INSTANCE;
     internal static Viewer3DM Viewer => Plugin.getViewer();
 
     internal static string Log()
     {
-        using FileStream file = new FileStream(Path.Combine(Folder, "RenvaLio", "arcgispro_3dmc_log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using FileStream file = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         return new StreamReader(file).ReadToEnd();
+    }
+
+    /// <summary>Another start of the add-in, on this active view or on none; the log that it makes anew keeps what it held.</summary>
+    internal static PluginArcGIS NewPlugin(MapView view)
+    {
+        string before = Log();
+        MapView.Active = view;
+        try { return new PluginArcGIS(); }
+        finally
+        {
+            MapView.Active = View;
+            Message.setLogFile(null);
+            File.WriteAllText(LogFile, before + File.ReadAllText(LogFile));
+            Message.setLogFile(new StreamWriter(LogFile, true));
+        }
     }
 
     /// <summary>Runs a button or tool by its id in Config.daml, then waits for the work it queued.</summary>

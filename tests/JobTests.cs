@@ -160,8 +160,8 @@ public class JobTests
     public void AppStateIsWrittenAndTheStartPassesTheSavedOne()
     {
         Assert.Equal("saved state", Host.Viewer.options.get(Constants.STARTUP_APP_STATE));
-        Host.Viewer.onAppStateChanged.emit("camera=1,2,3");
-        Assert.Equal("camera=1,2,3", File.ReadAllText(Host.StateFile));
+        Host.Viewer.onAppStateChanged.emit("camera=1,2,3;place=Li\u00e8ge");
+        Assert.Equal("camera=1,2,3;place=Li\u00e8ge", File.ReadAllText(Host.StateFile));
     }
 
     [Fact]

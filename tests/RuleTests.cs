@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using ArcGIS.Core.CIM;
 using ArcGIS.Core.Data;
+using ArcGIS.Core.Geometry;
 using ArcGIS.Desktop.Mapping;
 using plugin_3dm_arcpro3;
 using renvalio.mapping3d.sdk.viewer;
@@ -22,6 +23,47 @@ public class RuleTests
 
         Assert.Equal("4326", Host.Viewer.options.get(Constants.STARTUP_CRS));
         Assert.Equal("last", Host.Viewer.options.get("viewer.mode"));
+    }
+
+    [Fact]
+    public void StartWithoutAMapViewLeavesEveryCallHarmlessAndACustomMapKeepsTheFallbackCrs()
+    {
+        PluginArcGIS none = Host.NewPlugin(null);
+        Assert.False(none.isReady());
+        Assert.Null(none.getViewer());
+        none.doShowFootprints(false);
+        none.restart();
+        none.Close();
+
+        PluginArcGIS custom = Host.NewPlugin(new MapView(new Map(SpatialReferenceBuilder.CreateSpatialReference(0)), Host.Extent, 25000));
+        try { Assert.Equal(3857, MapObjects.VIEWER_CRS_CODE); }
+        finally { custom.Close(); MapObjects.VIEWER_CRS_CODE = 3857; MapObjects.VIEWER_CRS = Host.WebMercator; }
+    }
+
+    [Fact]
+    public void ASignalWhileTheViewerStartsAndAViewWithNoExtentYetStopNoLaterDrawing()
+    {
+        MapView view = new MapView(Host.View.Map, null, 25000);
+        Viewer3DM.Starting = viewer => viewer.onFootprintsChanged.emit("while starting");
+        PluginArcGIS plugin;
+        try { plugin = Host.NewPlugin(view); }
+        finally { Viewer3DM.Starting = null; }
+        try
+        {
+            plugin.doShowFootprints(true);
+            MapObjectLayer layer = new MapObjectLayer("footprints", plugin);
+            UpdateFootprint footprints = new UpdateFootprint(layer, plugin);
+            plugin.getViewer().footprints = Host.List(Host.Point(481000, 6591000));
+            footprints.checkForUpdates();
+            Host.Drain();
+            view.ZoomTo(Host.Extent);
+            footprints.updatedFootprints();
+            Thread.Sleep(1050);
+            footprints.checkForUpdates();
+            Host.Drain();
+            Assert.Equal(1, layer.getMapObjectCount());
+        }
+        finally { plugin.Close(); }
     }
 
     [Fact]
@@ -76,6 +118,10 @@ public class RuleTests
         Assert.Same(first, Assert.Single(view.Overlays));
         Assert.Equal(5, first.Geometry.Extent.XMin);
 
+        Assert.True(layer.update(Host.List(new MapObject { label = "no shape" })));
+        layer.updateMapView(view);
+        Assert.Empty(view.Overlays);
+
         layer.setVisible(false);
         layer.updateMapView(view);
         Assert.Empty(view.Overlays);
@@ -125,6 +171,11 @@ public class RuleTests
         view.SelectLayers(new[] { target });
         measurement.doSaveMeasurement(view);
         Assert.Empty(table.Rows);
+        Host.Viewer.measureState = new MeasureState { mapObjects = null };
+        measurement.checkForUpdates();
+        Host.Drain();
+        measurement.doSaveMeasurement(view);
+        Assert.Same(MapObjects.VIEWER_CRS, MapObjects.getMapObjectCRS("pixel"));
 
         Host.Viewer.measureState = new MeasureState { mapObjects = Host.List(Host.Point(489000, 6599000)) };
         foreach ((string name, string value) in new[] { ("name", "P1"), ("LENGTH", "12.75"), ("RATIO", "0.5"), ("COUNT", "7.9"), ("CODE", "3"), ("WHEN", "2026-01-01"), ("MISSING", "1"), ("STATUS", null) })
