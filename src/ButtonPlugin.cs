@@ -25,10 +25,10 @@ namespace plugin_3dm_arcpro3
             if (PluginArcGIS.INSTANCE == null)
             {
                 // INSTANCE is assigned on the worker thread, so other buttons see null until this
-                // task has run; a second quick click can start a second creation.
+                // task has run; a second quick click queues behind it and finds the instance made.
                 _ = QueuedTask.Run(() =>
                 {
-                    PluginArcGIS.INSTANCE = new PluginArcGIS();
+                    PluginArcGIS.INSTANCE ??= new PluginArcGIS();
                 });
             }
             else

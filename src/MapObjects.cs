@@ -84,24 +84,22 @@ namespace plugin_3dm_arcpro3
             double sumX = 0;
             double sumY = 0;
             double sumZ = 0;
-            int n = 0;
+            int n = 0, nZ = 0;
             foreach (renvalio.mapping3d.sdk.viewer.CoordinatePart part in path.parts.toArray())
             {
                 foreach (renvalio.mapping3d.sdk.viewer.Coordinate point in part.points.toArray())
                 {
                     sumX += point.x;
                     sumY += point.y;
-                    // Z is summed only for 3D points but still divided by the full count, so 2D
-                    // points pull the mean Z toward zero. The result is marked 3D only when the Z
-                    // sum is not zero.
-                    if (point.is3D) sumZ += point.z;
+                    // Z is the mean of the 3D points only, and the result is 3D when any point is.
+                    if (point.is3D) { sumZ += point.z; nZ++; }
                     n++;
                 }
             }
 
             if (n == 0) return null;
             //
-            return new renvalio.mapping3d.sdk.viewer.Coordinate(path.crs, sumX / n, sumY / n, sumZ / n, (sumZ != 0));
+            return new renvalio.mapping3d.sdk.viewer.Coordinate(path.crs, sumX / n, sumY / n, nZ > 0 ? sumZ / nZ : 0, (nZ > 0));
         }
 
         public static renvalio.mapping3d.sdk.viewer.Coordinate GetMapObjectCentroid(renvalio.mapping3d.sdk.viewer.MapObject mapObject)

@@ -141,9 +141,9 @@ namespace plugin_3dm_arcpro3
                         FeatureLayer featureLayer = (FeatureLayer)mapMember;
                         // The second argument asks for a recycling cursor, so each Current row is
                         // used inside its own loop step and not kept.
-                        RowCursor rowCursor = featureLayer.GetSelection().Search(null, true);
+                        using RowCursor rowCursor = featureLayer.GetSelection().Search(null, true);
                         while (rowCursor.MoveNext()) {
-                            Feature feature = (Feature)rowCursor.Current;
+                            using Feature feature = (Feature)rowCursor.Current;
                             Message.WriteLine(" > adding selected feature " + feature.GetObjectID() + " of '" + featureLayer.Name + "'");
                             createMapObjects(mapView, featureLayer, feature, featureLayer.Name, mapObjects);
                         }

@@ -262,7 +262,8 @@ namespace plugin_3dm_arcpro3
 			featureAttributes["SHAPE"] = geometry;
 
 			// apply default values from the configuration file
-			ArcGIS.Core.Data.TableDefinition attributeFields = featureLayer.GetTable().GetDefinition();
+			using ArcGIS.Core.Data.Table table = featureLayer.GetTable();
+			using ArcGIS.Core.Data.TableDefinition attributeFields = table.GetDefinition();
 			AMap<String> configData = viewerHost.readConfigurationFile();
 			object[] keys = configData.listKeys().toArray();
 			foreach (String key in keys)

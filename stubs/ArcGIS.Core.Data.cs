@@ -18,7 +18,7 @@ namespace ArcGIS.Core.Data
         public FieldType FieldType { get; }
     }
 
-    public class TableDefinition
+    public class TableDefinition : IDisposable
     {
         private readonly List<Field> fields;
 
@@ -27,9 +27,10 @@ namespace ArcGIS.Core.Data
         /// <summary>The field's index, found without regard to case; -1 when there is none.</summary>
         public int FindField(string name) => fields.FindIndex(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
         public IReadOnlyList<Field> GetFields() => fields;
+        public void Dispose() { }
     }
 
-    public class Feature
+    public class Feature : IDisposable
     {
         private readonly long objectId;
         private readonly Geometry shape;
@@ -45,9 +46,10 @@ namespace ArcGIS.Core.Data
         public long GetObjectID() => objectId;
         public Geometry GetShape() => shape;
         public object this[string fieldName] => values.TryGetValue(fieldName, out object value) ? value : null;
+        public void Dispose() { }
     }
 
-    public class Table
+    public class Table : IDisposable
     {
         private readonly TableDefinition definition;
         private readonly List<Feature> rows = new List<Feature>();
@@ -55,6 +57,7 @@ namespace ArcGIS.Core.Data
         public Table(params Field[] fields) { definition = new TableDefinition(fields); }
 
         public TableDefinition GetDefinition() => definition;
+        public void Dispose() { }
 
         public IReadOnlyList<Feature> Rows
         {
@@ -85,7 +88,7 @@ namespace ArcGIS.Core.Data
         public RowCursor Search(QueryFilter queryFilter, bool useRecyclingCursor) => new RowCursor(features.GetEnumerator());
     }
 
-    public class RowCursor
+    public class RowCursor : IDisposable
     {
         private readonly IEnumerator<Feature> features;
 
@@ -93,5 +96,6 @@ namespace ArcGIS.Core.Data
 
         public bool MoveNext() => features.MoveNext();
         public Feature Current => features.Current;
+        public void Dispose() => features.Dispose();
     }
 }

@@ -222,7 +222,7 @@ public class RuleTests
         path.parts.add(second);
 
         Coordinate centroid = MapObjects.GetPathCentroid(path);
-        Assert.Equal(("3857", 2.0, 2.0, 2.0, true), (centroid.crs, centroid.x, centroid.y, centroid.z, centroid.is3D));
+        Assert.Equal(("3857", 2.0, 2.0, 6.0, true), (centroid.crs, centroid.x, centroid.y, centroid.z, centroid.is3D));
         Assert.False(MapObjects.GetPathCentroid(Host.CoordinatePath(0, 0, 4, 2)).is3D);
         Assert.Null(MapObjects.GetPathCentroid(new CoordinatePath()));
     }
