@@ -12,19 +12,19 @@ namespace plugin_3dm_arcpro3
     /// </summary>
     internal class ButtonHelp : Button
     {
-        BitmapImage image2 = null;
+        BitmapImage helpImage = null;
 
         /// <summary>
         /// The image is set on the first update call and cached, so later updates do no file work.
         /// </summary>
         protected override void OnUpdate()
         {
-            if (image2 == null)
+            if (helpImage == null)
             {
                 string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-                image2 = new BitmapImage(new Uri(path + @"\Images\SDK-Plugin-Toolbar-5-HelpHome-32.png"));
-                LargeImage = image2;
+                helpImage = new BitmapImage(new Uri(path + @"\Images\SDK-Plugin-Toolbar-5-HelpHome-32.png"));
+                LargeImage = helpImage;
             }
         }
 

@@ -55,7 +55,7 @@ namespace plugin_3dm_arcpro3 {
         /// Cached on first lookup; later calls return this view even if another view becomes
         /// active.
         /// </summary>
-        private MapView mapView0; // main map view
+        private MapView mainMapView;
 
         /////////////////
         // constructor
@@ -190,14 +190,14 @@ namespace plugin_3dm_arcpro3 {
         /// </summary>
         internal MapView getMapView()
         {
-            if(this.mapView0 == null) {
-                this.mapView0 = MapView.Active;
-                if(this.mapView0 == null)
+            if(this.mainMapView == null) {
+                this.mainMapView = MapView.Active;
+                if(this.mainMapView == null)
                     Message.WriteLine("Failed to find an active mapview!");
                 else
                     Message.WriteLine("Found an active mapview");
             }
-            return(this.mapView0);
+            return(this.mainMapView);
         }
 
         /// <summary>
@@ -347,14 +347,14 @@ namespace plugin_3dm_arcpro3 {
         {
             Message.WriteLine("Got 'onZoomToExtent' signal (" + bounds + ")");
 
-            this.OnZoomToExtent2(bounds);
+            this.zoomToBounds(bounds);
         }
 
         /// <summary>
         /// Invalid bounds are ignored. The box is built in VIEWER_CRS because the viewer sends
         /// coordinates in that CRS.
         /// </summary>
-        private void OnZoomToExtent2(Bounds bounds)
+        private void zoomToBounds(Bounds bounds)
         {
             MapView mapView = this.getMapView();
             if(mapView == null)
@@ -383,13 +383,13 @@ namespace plugin_3dm_arcpro3 {
         {
             Message.WriteLine("Got 'onPickPositionRequested' signal");
 
-            OnPickPositionRequested2();
+            activatePickTool();
         }
 
         /// <summary>
         /// async void, so an exception while switching tools is not seen by any caller.
         /// </summary>
-        private async void OnPickPositionRequested2()
+        private async void activatePickTool()
         {
             // The flag is set after the tool switch, because the tool instance is only known once
             // it has been activated.

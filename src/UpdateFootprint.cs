@@ -86,7 +86,7 @@ namespace plugin_3dm_arcpro3 {
                 Message.WriteLine("The host map X range is " + envelope.XMin + " to " + envelope.XMax);
                 Message.WriteLine("The host map Y range is " + envelope.YMin + " to " + envelope.YMax);
 
-                double hostScale1 = mapView.Camera.Scale;
+                double hostScale = mapView.Camera.Scale;
 
                 /////////
                 // get bbox envelope in viewer crs
@@ -101,11 +101,11 @@ namespace plugin_3dm_arcpro3 {
                 bounds.addXY(ulViewer.X, ulViewer.Y);
                 bounds.addXY(urViewer.X, urViewer.Y);
 
-                Message.WriteLine("Requesting streaming footprints: bbox " + bounds + " scale " + hostScale1);
-                Promise<AList<MapObject>> promise1 = this.viewerHost.getViewer().getFootprints2D(bounds, hostScale1);
-                Message.WriteLine("Awaiting footprints with promise id " + promise1.getId());
+                Message.WriteLine("Requesting streaming footprints: bbox " + bounds + " scale " + hostScale);
+                Promise<AList<MapObject>> promise = this.viewerHost.getViewer().getFootprints2D(bounds, hostScale);
+                Message.WriteLine("Awaiting footprints with promise id " + promise.getId());
                 // Blocks the worker thread until the viewer answers.
-                AList<MapObject> objects = promise1.waitFor();
+                AList<MapObject> objects = promise.waitFor();
                 Message.WriteLine("Got " + objects.size() + " mapobjects");
 
                 bool updated = this.layer.update(objects);
