@@ -83,7 +83,7 @@ namespace plugin_3dm_arcpro3 {
 
                 // The fallback CRS must be built before any use of VIEWER_CRS, because it stays
                 // the communication CRS when the map camera has no usable WKID.
-                MapObjects.FALLBACK_CRS = ArcGIS.Core.Geometry.SpatialReferenceBuilder.CreateSpatialReference(MapObjects.FALLBACK_CRS_CODE);
+                MapObjects.FALLBACK_CRS = SpatialReferenceBuilder.CreateSpatialReference(MapObjects.FALLBACK_CRS_CODE);
 
                 MapObjects.VIEWER_CRS_CODE = MapObjects.FALLBACK_CRS_CODE;
                 MapObjects.VIEWER_CRS = MapObjects.FALLBACK_CRS;
@@ -168,7 +168,7 @@ namespace plugin_3dm_arcpro3 {
                 // Polls every 750 ms. Each updater applies its own throttle, so a tick usually
                 // does nothing.
                 this.refreshTimer         = new System.Timers.Timer(750.0);
-                this.refreshTimer.Elapsed += new ElapsedEventHandler(doRefreshTimerTick);
+                this.refreshTimer.Elapsed += doRefreshTimerTick;
                 this.refreshTimer.AutoReset = true;
                 this.refreshTimer.Enabled = true;
 
@@ -453,7 +453,7 @@ namespace plugin_3dm_arcpro3 {
         /// Runs on a thread-pool thread, not the UI thread; the updaters hand their actual work to
         /// QueuedTask.
         /// </summary>
-        private static void doRefreshTimerTick(System.Object source, ElapsedEventArgs args)
+        private static void doRefreshTimerTick(object source, ElapsedEventArgs args)
         {
             PluginArcGIS hostApp = PluginArcGIS.INSTANCE;
             if(hostApp != null && hostApp.viewerHost.isViewerReady())
