@@ -3,7 +3,12 @@ using System.Collections.Generic;
 using ArcGIS.Desktop.Mapping;
 using com.nordenia.tool.message;
 using renvalio.mapping3d.sdk.viewer;
-using plugin_3dm_arcpro3;
+using System.Threading.Tasks;
+using ArcGIS.Core.CIM;
+using ArcGIS.Core.Data;
+using ArcGIS.Core.Geometry;
+using ArcGIS.Desktop.Editing;
+using ArcGIS.Desktop.Framework.Threading.Tasks;
 
 
 
@@ -71,15 +76,14 @@ namespace plugin_3dm_arcpro3
 
 			// The viewer call and the layer update run on ArcGIS Pro's queued worker thread, not
 			// on the caller's thread.
-			ArcGIS.Desktop.Framework.Threading.Tasks.QueuedTask.Run(() => update(), System.Threading.Tasks.TaskCreationOptions.None);
+			QueuedTask.Run(() => update(), TaskCreationOptions.None);
 		}
 
 		private void update()
 		{
 			try
 			{
-				String message = "Requesting measurement";
-				Message.WriteLine(message);
+				Message.WriteLine("Requesting measurement");
 
 				// The state is kept so doSaveMeasurement can later save the most recently fetched
 				// measurement.
@@ -97,8 +101,7 @@ namespace plugin_3dm_arcpro3
 			}
 			catch (Exception ex)
 			{
-				String message = "Error while updating measurement: " + ex;
-				Message.WriteLine(message);
+				Message.WriteLine("Error while updating measurement: " + ex);
 				isUpdating = false;
 			}
 		}
@@ -108,7 +111,7 @@ namespace plugin_3dm_arcpro3
 		/// Null names, null values and names the table lacks are ignored. Field types other than
 		/// string, double, single and integer are logged and left unset.
 		/// </summary>
-		private static void setAttribute(ArcGIS.Core.Data.TableDefinition attributeFields, Dictionary<string, object> featureAttributes, String propertyName, String propertyValue)
+		private static void setAttribute(TableDefinition attributeFields, Dictionary<string, object> featureAttributes, String propertyName, String propertyValue)
 		{
 			if (propertyName == null) return;
 			if (propertyValue == null) return;
@@ -116,16 +119,16 @@ namespace plugin_3dm_arcpro3
 			int index = attributeFields.FindField(propertyName);
 			if (index < 0) return;
 
-			ArcGIS.Core.Data.Field field = attributeFields.GetFields()[index];
+			Field field = attributeFields.GetFields()[index];
 			Message.WriteLine("Found attribute '" + field.Name + "' type " + field.FieldType + " for value '" + propertyValue + "'");
 
 			// check for String
 			object value = null;
-			if (field.FieldType == ArcGIS.Core.Data.FieldType.String) value = propertyValue;
-			else if (field.FieldType == ArcGIS.Core.Data.FieldType.Double) value = Convert.ToDouble(propertyValue);
-			else if (field.FieldType == ArcGIS.Core.Data.FieldType.Single) value = Convert.ToSingle(propertyValue);
-			else if (field.FieldType == ArcGIS.Core.Data.FieldType.Integer) value = (int)Convert.ToDouble(propertyValue);
-			else if (field.FieldType == ArcGIS.Core.Data.FieldType.SmallInteger) value = (int)Convert.ToDouble(propertyValue);
+			if (field.FieldType == FieldType.String) value = propertyValue;
+			else if (field.FieldType == FieldType.Double) value = Convert.ToDouble(propertyValue);
+			else if (field.FieldType == FieldType.Single) value = Convert.ToSingle(propertyValue);
+			else if (field.FieldType == FieldType.Integer) value = (int)Convert.ToDouble(propertyValue);
+			else if (field.FieldType == FieldType.SmallInteger) value = (int)Convert.ToDouble(propertyValue);
 			else Message.WriteLine("Attribute type not supported");
 
 			if (value != null)
@@ -177,15 +180,15 @@ namespace plugin_3dm_arcpro3
 				return;
 			}
 			Layer currentLayer = mapView.GetSelectedLayers()[0];
-			if (!(currentLayer is ArcGIS.Desktop.Mapping.FeatureLayer))
+			if (!(currentLayer is FeatureLayer))
 			{
 				Message.WriteLine("The current layer '" + currentLayer.Name + "' is not a feature layer");
 				return;
 			}
 			FeatureLayer featureLayer = (FeatureLayer)currentLayer;
-			ArcGIS.Core.CIM.esriGeometryType geometryType = featureLayer.ShapeType;
+			esriGeometryType geometryType = featureLayer.ShapeType;
 
-			ArcGIS.Core.Geometry.Geometry geometry = null;
+			Geometry geometry = null;
 
 
 			// get the measurement
@@ -195,7 +198,7 @@ namespace plugin_3dm_arcpro3
 				return;
 			}
 			MapObject mapObject = measureState.mapObjects.get(0);
-			if (geometryType == ArcGIS.Core.CIM.esriGeometryType.Point)
+			if (geometryType == esriGeometryType.Point)
 			{
 				if (mapObject.spatialPoint == null)
 				{
@@ -212,7 +215,7 @@ namespace plugin_3dm_arcpro3
 				Message.WriteLine(" point 3D: " + mapObject.spatialPoint.is3D);
 				geometry = MapObjects.getPointGeometry(mapObject);
 			}
-			if (geometryType == ArcGIS.Core.CIM.esriGeometryType.Polyline)
+			if (geometryType == esriGeometryType.Polyline)
 			{
 				if (mapObject.spatialLine == null)
 				{
@@ -225,7 +228,7 @@ namespace plugin_3dm_arcpro3
 				Message.WriteLine(" line wkt: " + mapObject.spatialLine.asPolylineWKT());
 				geometry = MapObjects.getLineGeometry(mapObject);
 			}
-			if (geometryType == ArcGIS.Core.CIM.esriGeometryType.Polygon)
+			if (geometryType == esriGeometryType.Polygon)
 			{
 				if (mapObject.spatialArea == null)
 				{
@@ -253,7 +256,7 @@ namespace plugin_3dm_arcpro3
 			Message.WriteLine("Projecting the geometry to the layer CRS");
 			// The viewer geometry carries its own CRS and must match the layer's spatial reference
 			// before Create.
-			geometry = ArcGIS.Core.Geometry.GeometryEngine.Instance.Project(geometry, featureLayer.GetSpatialReference());
+			geometry = GeometryEngine.Instance.Project(geometry, featureLayer.GetSpatialReference());
 			Message.WriteLine("Geometry2 hasZ: " + geometry.HasZ);
 			Message.WriteLine("Geometry2 maxZ: " + geometry.Extent.ZMax);
 
@@ -262,8 +265,8 @@ namespace plugin_3dm_arcpro3
 			featureAttributes["SHAPE"] = geometry;
 
 			// apply default values from the configuration file
-			using ArcGIS.Core.Data.Table table = featureLayer.GetTable();
-			using ArcGIS.Core.Data.TableDefinition attributeFields = table.GetDefinition();
+			using Table table = featureLayer.GetTable();
+			using TableDefinition attributeFields = table.GetDefinition();
 			AMap<String> configData = viewerHost.readConfigurationFile();
 			object[] keys = configData.listKeys().toArray();
 			foreach (String key in keys)
@@ -295,7 +298,7 @@ namespace plugin_3dm_arcpro3
 			Message.WriteLine("Adding the new features to current layer '" + currentLayer.Name + "'");
 			// Creating the feature through an edit operation makes it a single named, undoable
 			// edit.
-			ArcGIS.Desktop.Editing.EditOperation newFeatureEditOp = new ArcGIS.Desktop.Editing.EditOperation();
+			EditOperation newFeatureEditOp = new EditOperation();
 			newFeatureEditOp.Name = "3D Mapping measurement save to feature";
 			newFeatureEditOp.Create(featureLayer, featureAttributes);
 			bool success = newFeatureEditOp.Execute();
